@@ -27,7 +27,7 @@ namespace DorsaZa
         /// Computed once, so Log can replace this exact text with "&lt;server&gt;" and keep it out
         /// of the log file.
         /// </summary>
-        static readonly string HOST = Addr();
+        static readonly string HOST = Environment.GetEnvironmentVariable("ND_SERVER") ?? Addr();
         static readonly string BASE = "http://" + HOST + "/itemshop/";
         const string MARK = "http://nd-item-shop/itemshop/?";
         static readonly string PREFIX = BASE + "?";
