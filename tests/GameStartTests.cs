@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using LannoVia;
 using Xunit;
 
@@ -48,15 +49,27 @@ namespace Tests
         }
 
         [Fact]
-        public void FailedStartShowsTheRuntimeError()
+        public void FailedStartWithoutAPinServiceShowsTheClientsErrorAndReturnsToReady()
         {
+            // No server answers at ND_SERVER, and the client lacks its game program.
             InstallClient();
             File.Delete(Path.Combine(Paths.Root, "FinalClient", "NineDragons.exe"));
-            GameStart start = Run(null);
-            Assert.Equal(1, start.Python.ExitCode);
-            Assert.StartsWith("the game program is missing", start.FailureText(1));
-            Assert.False(start.ShouldRetry(1));
-            Assert.Contains("PIN token: none", File.ReadAllText(Paths.LaunchLog));
+            MainWindow window = new MainWindow { SnapshotOnly = true };
+            using (Form form = window.Build())
+            {
+                form.Show();
+                Set(window, "phase", "ready");
+                ((TextBox)Get(window, "accountBox")).Text = "somchai";
+                ((TextBox)Get(window, "passwordBox")).Text = "dragon99";
+                Call(window, "StartGame");
+                Pump(() => (string)Get(window, "phase") == "ready", 30);
+                Assert.StartsWith(Lang.L("เปิดเกมไม่สำเร็จ: ", "Could not start the game: ") + "the game program is missing",
+                    ((Label)Get(window, "hintLabel")).Text);
+                Assert.True(((Control)Get(window, "startButton")).Enabled);
+            }
+            string log = File.ReadAllText(Paths.LaunchLog);
+            Assert.Contains("PIN: none", log);
+            Assert.Contains("PIN token: none", log);
         }
 
         private GameStart WithLog(int attempt, string log)

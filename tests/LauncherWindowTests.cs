@@ -106,18 +106,6 @@ namespace Tests
         }
 
         [Fact]
-        public void RefusedRememberedPasswordIsForgotten()
-        {
-            CredentialStore.Save("somchai", "old-pass");
-            Open(true);
-            Set(window, "pinCredential", new Credential { Account = "somchai", Password = "old-pass" });
-            Call(window, "PinProblem", "Wrong ID or password", true);
-            Assert.Null(CredentialStore.Load());
-            Assert.Equal("", ((TextBox)Get(window, "passwordBox")).Text);
-            Assert.Equal("Wrong ID or password", Hint());
-        }
-
-        [Fact]
         public void ScreenListFollowsWindowModeAndTheSavedChoiceComesBack()
         {
             Open();

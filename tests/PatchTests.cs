@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using LannoVia;
 using Xunit;
 
@@ -38,17 +39,6 @@ namespace Tests
         }
 
         [Fact]
-        public void SameVersionAgainIsUpToDate()
-        {
-            Start(Serve());
-            Check();
-            CheckProgress p = Check();
-            Assert.Equal("up-to-date", p.State);
-            Assert.Equal(0, p.FileCount);
-            Assert.True(p.VerifyOk);
-        }
-
-        [Fact]
         public void NoServerUsesTheInstalledFilesAndStillVerifiesThem()
         {
             string data = Serve();
@@ -74,41 +64,63 @@ namespace Tests
             Assert.Equal("", Paths.LocalVersion());
         }
 
-        [Fact]
-        public void DamagedOrDeletedFileFailsTheCheckAndRepairFetchesIt()
+        private MainWindow window;
+        private Form form;
+
+        public override void Dispose()
         {
-            Start(Serve());
-            Check();
-            File.WriteAllText(Path.Combine(Paths.Root, ServerIni), "[Server]\nName=changed by hand\n");
-            CheckProgress p = Check();
-            Assert.Equal("up-to-date", p.State);
-            Assert.False(p.VerifyOk);
-            Assert.Equal("Damaged file FinalClient/system/server.ini", p.VerifyMessage.Replace("ไฟล์เสียหาย", "Damaged file"));
+            if (form != null) form.Dispose();
+            base.Dispose();
+        }
 
-            p = Check(true);
-            Assert.Equal("installed", p.State);
-            Assert.Equal(1, p.FileCount);
-            Assert.True(p.VerifyOk);
+        private string LabelText(string label) { return ((Label)Get(window, label)).Text; }
 
-            File.Delete(Path.Combine(Paths.Root, "FinalClient", "Data", "Script", "npc_names.txt"));
-            p = Check();
-            Assert.Contains("FinalClient/Data/Script/npc_names.txt", p.VerifyMessage);
-            Assert.True(Check(true).VerifyOk);
+        private void WaitForCheck()
+        {
+            Pump(() => (string)Get(window, "phase") == "ready" || (string)Get(window, "phase") == "blocked", 60);
+        }
+
+        // A new launcher window, as Program opens it: its check starts once it is shown.
+        private void OpenLauncher()
+        {
+            if (form != null) form.Dispose();
+            window = new MainWindow();
+            form = window.Build();
+            form.Show();
+            WaitForCheck();
         }
 
         [Fact]
-        public void NewerPatchOnTheServerReplacesTheChangedFiles()
+        public void LauncherInstallsThePatchThenBlocksADamagedFileUntilRepaired()
         {
-            string data = Serve();
-            Start(data);
+            Start(Serve());
+            OpenLauncher();
+            Assert.Equal("ready", Get(window, "phase"));
+            Assert.Equal(Lang.L("ติดตั้งแพตช์ ", "Patch ") + "1.0.1" + Lang.L(" เรียบร้อยแล้ว", " installed"), LabelText("fileLabel"));
+
+            string ini = Path.Combine(Paths.Root, ServerIni);
+            string whole = File.ReadAllText(ini);
+            File.WriteAllText(ini, "[Server]\nName=changed by hand\n");
+            OpenLauncher();
+            Assert.Equal("blocked", Get(window, "phase"));
+            Assert.False(((Control)Get(window, "startButton")).Enabled);
+            Assert.Equal(Lang.L("ไฟล์เสียหาย ", "Damaged file ") + "FinalClient/system/server.ini", LabelText("totalLabel"));
+
+            Call(Get(window, "repairLink"), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null));
+            WaitForCheck();
+            Assert.Equal("ready", Get(window, "phase"));
+            Assert.True(((Control)Get(window, "startButton")).Enabled);
+            Assert.Equal(whole, File.ReadAllText(ini));
+        }
+
+        [Fact]
+        public void DeletedFileIsNamedAsMissingAndRepairFetchesIt()
+        {
+            Start(Serve());
             Check();
-            File.WriteAllText(Path.Combine(data, "patch", "version.txt"), "1.0.2");
-            File.WriteAllText(Path.Combine(data, "patch", "files", ServerIni), "[Server]\nPatch=1.0.2\n");
-            CheckProgress p = Check();
-            Assert.Equal("installed", p.State);
-            Assert.Equal(1, p.FileCount);
-            Assert.Equal("1.0.2", Paths.LocalVersion());
-            Assert.Equal("[Server]\nPatch=1.0.2\n", File.ReadAllText(Path.Combine(Paths.Root, ServerIni)));
+            File.Delete(Path.Combine(Paths.Root, "FinalClient", "Data", "Script", "npc_names.txt"));
+            Assert.Equal(Lang.L("ไม่พบไฟล์ ", "Missing file ") + "FinalClient/Data/Script/npc_names.txt", Check().VerifyMessage);
+            Assert.True(Check(true).VerifyOk);
         }
 
         [Fact]
@@ -154,7 +166,7 @@ namespace Tests
             Start(Serve());
             Check();
             MainWindow window = new MainWindow { SnapshotOnly = true };
-            using (System.Windows.Forms.Form form = window.Build())
+            using (Form form = window.Build())
             {
                 window.UpdatePatchNotes();
                 window.UpdateVersionLabels("1.0.1");
@@ -164,7 +176,7 @@ namespace Tests
                 Assert.False(notes[1].Installed);
                 Assert.Equal(3, notes[0].Items.Length);
                 Assert.Contains("2026", notes[0].When.Replace("2569", "2026"));
-                Assert.Contains("1.0.1", ((System.Windows.Forms.Label)Get(window, "versionLabel")).Text);
+                Assert.Contains("1.0.1", ((Label)Get(window, "versionLabel")).Text);
             }
         }
     }

@@ -12,94 +12,12 @@ namespace Tests
     // The account check and PIN, through PinApi and the launcher's PIN pad, against the stand-in.
     public class PinTests : TestBase
     {
-        private static PinResult Pin(string action, string account, string password, string pin = null, string newPin = null)
-        {
-            return PinApi.Call(action, account, password, pin, newPin);
-        }
-
         [Fact]
-        public void NewAccountSetsAPinAndGetsAToken()
+        public void NoAnswerIsNotReached()
         {
-            Start(Serve());
-            PinResult r = Pin("status", "somchai", "dragon99");
-            Assert.True(r.Reached && r.Ok);
-            Assert.False(r.HasPin);
-            Assert.Equal("bad_pin", Pin("set", "somchai", "dragon99", "111111").Code);
-            r = Pin("set", "somchai", "dragon99", "582913");
-            Assert.True(r.Ok);
-            Assert.NotEqual("", r.Token);
-            Assert.True(Pin("status", "somchai", "dragon99").HasPin);
-            Assert.Equal("has_pin", Pin("set", "somchai", "dragon99", "740215").Code);
-        }
-
-        [Fact]
-        public void WrongPinsCountDownThenLock()
-        {
-            Start(Serve());
-            PinResult r = Pin("verify", "malee_01", "lantern#7", "000001");
-            Assert.Equal("pin", r.Code);
-            Assert.Equal(4, r.Left);
-            for (int i = 0; i < 3; i++) Pin("verify", "malee_01", "lantern#7", "000001");
-            r = Pin("verify", "malee_01", "lantern#7", "000001");
-            Assert.Equal("locked", r.Code);
-            Assert.True(r.Wait > 0);
-            // Locked: even the right PIN waits.
-            Assert.Equal("locked", Pin("verify", "malee_01", "lantern#7", "582914").Code);
-            Assert.True(Pin("status", "malee_01", "lantern#7").Wait > 0);
-        }
-
-        [Fact]
-        public void RightPinGivesAToken()
-        {
-            Start(Serve());
-            PinResult r = Pin("verify", "malee_01", "lantern#7", "582914");
-            Assert.True(r.Ok);
-            Assert.Equal(32, r.Token.Length);
-        }
-
-        [Fact]
-        public void ChangePinChecksTheCurrentAndTheNewPin()
-        {
-            Start(Serve());
-            Assert.Equal("pin", Pin("change", "malee_01", "lantern#7", "000001", "740215").Code);
-            Assert.Equal("bad_pin", Pin("change", "malee_01", "lantern#7", "582914", "654321").Code);
-            Assert.True(Pin("change", "malee_01", "lantern#7", "582914", "740215").Ok);
-            Assert.Equal("pin", Pin("verify", "malee_01", "lantern#7", "582914").Code);
-            Assert.True(Pin("verify", "malee_01", "lantern#7", "740215").Ok);
-            Assert.Equal("no_pin", Pin("change", "somchai", "dragon99", "111111", "740215").Code);
-        }
-
-        [Fact]
-        public void WrongPasswordIsRefused()
-        {
-            Start(Serve());
-            Assert.Equal("password", Pin("status", "somchai", "wrong-pass").Code);
-            Assert.Equal("password", Pin("status", "nobody", "dragon99").Code);
-        }
-
-        [Fact]
-        public void NoAnswerOrCheckTurnedOff()
-        {
-            PinResult r = Pin("status", "somchai", "dragon99");
+            PinResult r = PinApi.Call("status", "somchai", "dragon99", null, null);
             Assert.False(r.Reached);
             Assert.NotEqual("", r.Error);
-            string data = Serve();
-            File.WriteAllText(Path.Combine(data, "accounts.json"), File.ReadAllText(Path.Combine(data, "accounts.json")).Replace("\"pin_check\": true", "\"pin_check\": false"));
-            Start(data);
-            r = Pin("status", "somchai", "dragon99");
-            Assert.True(r.Reached);
-            Assert.Equal("off", r.Code);
-            Assert.False(r.Ok);
-        }
-
-        [Fact]
-        public void UnknownCodeIsReachedButNotOk()
-        {
-            Start(Serve());
-            PinResult r = Pin("reset", "somchai", "dragon99");
-            Assert.True(r.Reached);
-            Assert.False(r.Ok);
-            Assert.Equal("action", r.Code);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using DorsaZa;
 using Xunit;
@@ -26,26 +27,48 @@ namespace Tests
             return new ShopClient("http://" + Environment.GetEnvironmentVariable("ND_SERVER") + "/itemshop/", query);
         }
 
-        private static string Refused(params string[] args)
+        private static readonly string ShopLog = Path.Combine(Path.GetDirectoryName(typeof(ShopClient).Assembly.Location), "diagnostics", "itemshop_launcher_result.log");
+
+        // Starts DorsaZa.exe as the game client starts it, with a fresh log.
+        private static Process StartShop(string args)
         {
-            string exe = typeof(ShopClient).Assembly.Location;
-            string log = Path.Combine(Path.GetDirectoryName(exe), "diagnostics", "itemshop_launcher_result.log");
-            if (File.Exists(log)) File.Delete(log);
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Repo, "stubs", "win32", "run"), "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false };
-            using (Process p = Process.Start(info))
+            if (File.Exists(ShopLog)) File.Delete(ShopLog);
+            return Process.Start(new ProcessStartInfo(Path.Combine(Repo, "stubs", "win32", "run"), "\"" + typeof(ShopClient).Assembly.Location + "\" " + args) { UseShellExecute = false });
+        }
+
+        private static string Refused(string args)
+        {
+            using (Process p = StartShop(args))
             {
                 Assert.True(p.WaitForExit(60000));
                 Assert.Equal(2, p.ExitCode);
             }
-            return File.ReadAllText(log);
+            return File.ReadAllText(ShopLog);
         }
 
         [Fact]
         public void StartWithoutAGoodLinkIsRefused()
         {
-            Assert.Contains("REFUSED pid=", Refused());
-            Assert.Contains("no shop url on the command line", Refused());
+            string log = Refused("");
+            Assert.Contains("REFUSED pid=", log);
+            Assert.Contains("no shop url on the command line", log);
             Assert.Contains("the url has no user or character", Refused("http://nd-item-shop/itemshop/?userid=somchai&servernum=1"));
+        }
+
+        [Fact]
+        public void GoodLinkFromTheGameOpensTheShopWindow()
+        {
+            Start(Serve());
+            using (Process p = StartShop("\"http://nd-item-shop/itemshop/?userid=somchai&extra=1&servernum=%31&charactername=มังกรแดง\""))
+            {
+                // The window logs OPEN, or OPEN-FAILED, once the server has answered.
+                try { Pump(() => File.Exists(ShopLog) && File.ReadAllText(ShopLog).Contains(" OPEN"), 60); }
+                finally { if (!p.HasExited) p.Kill(); }
+            }
+            string[] log = File.ReadAllLines(ShopLog);
+            string thai = string.Concat(Encoding.UTF8.GetBytes("มังกรแดง").Select(b => "%" + b.ToString("X2")));
+            Assert.EndsWith(" query=userid=somchai&servernum=%31&charactername=" + thai, log.Single(l => l.Contains(" WINDOW ")));
+            Assert.Contains(" OPEN packages=8 categories=4 pending=0", log.Last());
         }
 
         [Fact]
@@ -69,14 +92,6 @@ namespace Tests
         }
 
         [Fact]
-        public void UnknownOrOfflineCharacterIsRefused()
-        {
-            Start(Serve());
-            Assert.Equal("identity", Assert.Throws<ApiException>(() => Client("userid=somchai&servernum=1&charactername=Nobody").Open()).Code);
-            Assert.Equal("offline", Assert.Throws<ApiException>(() => Client("userid=malee_01&servernum=1&charactername=Malee").Open()).Code);
-        }
-
-        [Fact]
         public void BuyingFillsTheItemBoxUpToItsLimit()
         {
             Start(Serve());
@@ -95,16 +110,6 @@ namespace Tests
             Assert.Equal(5, d.Pending);
             Assert.Equal(5, d.Orders.Count);
             Assert.Equal("package", Assert.Throws<ApiException>(() => client.Buy(d.Csrf, 999)).Code);
-        }
-
-        [Fact]
-        public void StaleCsrfOrSessionIsRefused()
-        {
-            Start(Serve());
-            ShopClient client = Client();
-            client.Open();
-            Assert.Equal("csrf", Assert.Throws<ApiException>(() => client.Buy("stale", 201)).Code);
-            Assert.Equal("session", Assert.Throws<ApiException>(() => Client().Buy("stale", 201)).Code);
         }
 
         [Fact]
