@@ -54,19 +54,11 @@ namespace Tests
             // No server answers at ND_SERVER, and the client lacks its game program.
             InstallClient();
             File.Delete(Path.Combine(Paths.Root, "FinalClient", "NineDragons.exe"));
-            MainWindow window = new MainWindow { SnapshotOnly = true };
-            using (Form form = window.Build())
-            {
-                form.Show();
-                Set(window, "phase", "ready");
-                ((TextBox)Get(window, "accountBox")).Text = "somchai";
-                ((TextBox)Get(window, "passwordBox")).Text = "dragon99";
-                Call(window, "StartGame");
-                Pump(() => (string)Get(window, "phase") == "ready", 30);
-                Assert.StartsWith(Lang.L("เปิดเกมไม่สำเร็จ: ", "Could not start the game: ") + "the game program is missing",
-                    ((Label)Get(window, "hintLabel")).Text);
-                Assert.True(((Control)Get(window, "startButton")).Enabled);
-            }
+            Play("somchai", "dragon99");
+            Pump(() => (string)Get(window, "phase") == "ready", 30);
+            Assert.StartsWith(Lang.L("เปิดเกมไม่สำเร็จ: ", "Could not start the game: ") + "the game program is missing",
+                ((Label)Get(window, "hintLabel")).Text);
+            Assert.True(((Control)Get(window, "startButton")).Enabled);
             string log = File.ReadAllText(Paths.LaunchLog);
             Assert.Contains("PIN: none", log);
             Assert.Contains("PIN token: none", log);

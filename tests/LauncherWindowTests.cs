@@ -11,20 +11,11 @@ namespace Tests
     // The launcher's window, built as Program builds it (under Xvfb in CI).
     public class LauncherWindowTests : TestBase
     {
-        private MainWindow window;
-        private Form form;
-
         private void Open(bool show = false)
         {
             window = new MainWindow { SnapshotOnly = true };
             form = window.Build();
             if (show) { form.Show(); Application.DoEvents(); }
-        }
-
-        public override void Dispose()
-        {
-            if (form != null) form.Dispose();
-            base.Dispose();
         }
 
         private string Hint() { return ((Label)Get(window, "hintLabel")).Text; }

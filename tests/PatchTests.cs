@@ -64,15 +64,6 @@ namespace Tests
             Assert.Equal("", Paths.LocalVersion());
         }
 
-        private MainWindow window;
-        private Form form;
-
-        public override void Dispose()
-        {
-            if (form != null) form.Dispose();
-            base.Dispose();
-        }
-
         private string LabelText(string label) { return ((Label)Get(window, label)).Text; }
 
         private void WaitForCheck()

@@ -29,27 +29,7 @@ namespace Tests
 
         // ---- the pad in the launcher's window ----
 
-        private MainWindow window;
-        private Form form;
-
-        public override void Dispose()
-        {
-            if (form != null) form.Dispose();
-            base.Dispose();
-        }
-
         private PinPad Pad { get { return (PinPad)Get(window, "pinPad"); } }
-
-        private void Play(string account, string password)
-        {
-            window = new MainWindow { SnapshotOnly = true };
-            form = window.Build();
-            form.Show();
-            Set(window, "phase", "ready");
-            ((TextBox)Get(window, "accountBox")).Text = account;
-            ((TextBox)Get(window, "passwordBox")).Text = password;
-            Call(window, "StartGame");
-        }
 
         private void WaitFor(string stage)
         {

@@ -24,6 +24,8 @@ namespace Tests
         public static readonly string Repo = FindRepo();
         protected readonly string Temp = Path.Combine(Path.GetTempPath(), "lannovia-tests", Guid.NewGuid().ToString("N"));
         private GameServer.Server server;
+        internal LannoVia.MainWindow window;
+        internal Form form;
 
         protected TestBase()
         {
@@ -34,8 +36,9 @@ namespace Tests
             Directory.CreateDirectory(LannoVia.Paths.Root);
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
+            if (form != null) form.Dispose();
             if (server != null) server.Stop();
         }
 
@@ -115,6 +118,20 @@ namespace Tests
             MethodInfo m = o.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                 .First(x => x.Name == name && x.GetParameters().Length == args.Length);
             return m.Invoke(o, args);
+        }
+
+        /// <summary>
+        /// The launcher's window without its own check, ready, with PLAY pressed for this account.
+        /// </summary>
+        protected void Play(string account, string password)
+        {
+            window = new LannoVia.MainWindow { SnapshotOnly = true };
+            form = window.Build();
+            form.Show();
+            Set(window, "phase", "ready");
+            ((TextBox)Get(window, "accountBox")).Text = account;
+            ((TextBox)Get(window, "passwordBox")).Text = password;
+            Call(window, "StartGame");
         }
 
         /// <summary>
