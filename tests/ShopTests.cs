@@ -116,6 +116,7 @@ namespace Tests
         public void ServerDownOrWithoutTheShopApi()
         {
             Assert.Equal("network", Assert.Throws<ApiException>(() => Client().Open()).Code);
+            Assert.Equal("network", Assert.Throws<ApiException>(() => Client().Buy("csrf", 201)).Code);
             Start(Serve());
             ApiException none = Assert.Throws<ApiException>(() => new ShopClient("http://" + Environment.GetEnvironmentVariable("ND_SERVER") + "/", Query).Open());
             Assert.Equal("noapi", none.Code);
@@ -192,6 +193,9 @@ namespace Tests
                 Assert.NotEqual("stale", data.Csrf);
                 Assert.Equal(1, data.Pending);
                 Assert.Equal("Order #" + data.Orders[0].Id + " done. Collect it from the item box", Get(shop, "toast"));
+                // Closing the window stops its timer.
+                shop.Close();
+                Assert.False(((System.Windows.Forms.Timer)Get(shop, "timer")).Enabled);
             }
         }
     }

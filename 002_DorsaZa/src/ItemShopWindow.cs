@@ -260,7 +260,9 @@ namespace DorsaZa
                 req.Method = "POST";
                 req.ContentType = "application/x-www-form-urlencoded";
                 req.ContentLength = body.Length;
-                using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
+                // A connection that fails while the body is sent is a network failure too.
+                try { using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length); }
+                catch (WebException) { throw new ApiException("network", 0); }
             }
             HttpWebResponse resp;
             try { resp = (HttpWebResponse)req.GetResponse(); }
@@ -344,7 +346,8 @@ namespace DorsaZa
                     or.Price = I(od, "price");
                     or.Name = Lang.Text(S(od, "name"));
                     or.Date = S(od, "date");
-                    or.Waiting = I(od, "done") == 1;
+                    // "done" is 1 once the order has been collected, and 0 while it waits in the box.
+                    or.Waiting = I(od, "done") == 0;
                     orders.Add(or);
                 }
             // The list is replaced rather than appended to, so calling this again never duplicates

@@ -219,6 +219,18 @@ namespace DorsaZa
             if (game != IntPtr.Zero && Native.IsWindow(game)) Native.SetForegroundWindow(game);
         }
 
+        /// <summary>
+        /// The timer, the fonts and the downloaded icons belong to this window and go with it.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (!disposing) return;
+            timer.Dispose();
+            foreach (Font f in new[] { fTitle, fName, fText, fSmall, fPrice, fButton, fTab }) f.Dispose();
+            foreach (Image img in icons.Values) img.Dispose();
+        }
+
         // Close when the game goes away.
         private void Tick()
         {

@@ -222,8 +222,8 @@ namespace GameServer
         {
             List<Dictionary<string, object>> list;
             if (!orders.TryGetValue(box, out list)) orders[box] = list = new List<Dictionary<string, object>>();
-            // "done": 1 while an order waits in the item box, as the shop window reads it.
-            reply["pending"] = list.Count(o => (int)o["done"] == 1);
+            // "done": 0 while an order waits in the item box, 1 once the game has handed it out.
+            reply["pending"] = list.Count(o => (int)o["done"] == 0);
             reply["limit"] = shop["limit"];
             reply["orders"] = list;
             return reply;
@@ -265,7 +265,7 @@ namespace GameServer
 
             orders[session.Box].Insert(0, new Dictionary<string, object> {
                 { "id", ++lastOrder }, { "price", item["price"] }, { "name", item["name"] },
-                { "date", DateTime.Now.ToString("yyyy-MM-dd HH:mm") }, { "done", 1 },
+                { "date", DateTime.Now.ToString("yyyy-MM-dd HH:mm") }, { "done", 0 },
             });
             return State(session.Box, new Dictionary<string, object> { { "ok", true }, { "order", lastOrder } });
         }
