@@ -1278,14 +1278,15 @@ namespace LannoVia
             SetHint(message, ColorError);
             SetStartAvailability(true);
             // The window may have been hidden once the game window appeared, so it is shown and
-            // restored for the message.
+            // restored for the message, and the next start hides it again.
+            gameShown = false;
             form.Show();
             form.WindowState = FormWindowState.Normal;
         }
 
         /// <summary>
-        /// This is true once the game window has been seen and the launcher hidden. A retry clears
-        /// it and shows the launcher again.
+        /// This is true once the game window has been seen and the launcher hidden. A retry or a
+        /// failed start clears it and shows the launcher again.
         /// </summary>
         private bool gameShown;
 
