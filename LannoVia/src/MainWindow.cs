@@ -62,7 +62,7 @@ namespace LannoVia
 
         // PIN pad
         private PinPad pinPad;
-        private Label savedAccountLabel, passwordLabelRef;
+        private Label savedAccountLabel, passwordLabel;
         private LinkLabel switchAccountLink;
         private bool usingSaved;
         private Credential pinCredential;
@@ -222,7 +222,7 @@ namespace LannoVia
             Label accountLabel = NewLabel(398, 14, 72, 20, Lang.L("ไอดีเกม", "Game ID"), null, ColorDim);
             // MaxLength 24 matches the upper bound of the ID rule in StartGame.
             accountBox = new TextBox { Bounds = new Rectangle(470, 11, 142, 24), MaxLength = 24 };
-            Label passwordLabel = NewLabel(398, 44, 72, 20, Lang.L("รหัสผ่าน", "Password"), null, ColorDim);
+            passwordLabel = NewLabel(398, 44, 72, 20, Lang.L("รหัสผ่าน", "Password"), null, ColorDim);
             // MaxLength 32 matches the upper bound of the password check in StartGame.
             passwordBox = new TextBox { Bounds = new Rectangle(470, 41, 142, 24), MaxLength = 32, UseSystemPasswordChar = true };
             foreach (TextBox tb in new[] { accountBox, passwordBox })
@@ -235,7 +235,6 @@ namespace LannoVia
 
             // Remembered account: the id is shown read-only and only the password box is
             // asked for. The two replace each other in the same slot.
-            passwordLabelRef = passwordLabel;
             savedAccountLabel = NewLabel(470, 13, 142, 22, "", F(10.5f, FontStyle.Bold), ColorText);
             savedAccountLabel.Visible = false;
             switchAccountLink = new LinkLabel
@@ -337,14 +336,14 @@ namespace LannoVia
             };
             notePanel.Controls.AddRange(new Control[] { noteHeading, noteCaption, notesView });
 
-            Label manual = NewLabel(12, 568, 520, 20, Lang.L("LannoVia  ·  เซิร์ฟเวอร์ไทย", "LannoVia  ·  Thai server"), F(8.5f), ColorFaint);
+            Label footerLeft = NewLabel(12, 568, 520, 20, Lang.L("LannoVia  ·  เซิร์ฟเวอร์ไทย", "LannoVia  ·  Thai server"), F(8.5f), ColorFaint);
 
             footerRight = NewLabel(948, 568, 268, 20, "", F(8.5f), ColorFaint);
             footerRight.TextAlign = ContentAlignment.TopRight;
 
             // The PIN pad is added first, so it is at the front of the z-order over the banner.
             form.Controls.AddRange(new Control[] {
-                pinPad, titleBar, bannerPanel, statusPanel, notePanel, manual, footerRight
+                pinPad, titleBar, bannerPanel, statusPanel, notePanel, footerLeft, footerRight
             });
 
             // ---- initial state ----
@@ -719,7 +718,7 @@ namespace LannoVia
                     }
                     string text = Lang.L("รวม ", "Total ") + Mb(totalDone) + " / " + Mb(totalBytes) + " MB";
                     // The speed is shown only once a positive rate exists.
-                    if (speedRate > 0) text += "   ·   " + (speedRate / 1048576.0).ToString("N1") + " MB/s";
+                    if (speedRate > 0) text += "   ·   " + Mb(speedRate) + " MB/s";
                     totalLabel.Text = text;
                     break;
 
@@ -939,7 +938,7 @@ namespace LannoVia
             usingSaved = on;
             // The hidden text boxes still hold the remembered ID and password, and StartGame reads
             // them from there.
-            accountBox.Visible = passwordLabelRef.Visible = passwordBox.Visible = !on;
+            accountBox.Visible = passwordLabel.Visible = passwordBox.Visible = !on;
             savedAccountLabel.Visible = switchAccountLink.Visible = on;
             if (on) savedAccountLabel.Text = accountBox.Text;
         }
@@ -1209,10 +1208,6 @@ namespace LannoVia
             }
         }
 
-        [Conditional("DEVTEST")]
-        private static void Trace(string line)
-        {
-        }
         private void LaunchGame(string pinToken)
         {
             phase = "launching";
