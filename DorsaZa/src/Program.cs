@@ -124,9 +124,8 @@ namespace DorsaZa
             // URL.
             int end = raw.Length;
             while (end > i && (raw[end - 1] == ' ' || raw[end - 1] == '"' || raw[end - 1] == '\r' || raw[end - 1] == '\n')) end--;
-            int q = i + plen;
             StringBuilder sb = new StringBuilder();
-            int pos = q;
+            int pos = i + plen;
             while (pos < end)
             {
                 int amp = Array.IndexOf(raw, (byte)'&', pos, end - pos); if (amp < 0) amp = end;
@@ -139,8 +138,7 @@ namespace DorsaZa
                     if (key == "userid" || key == "servernum" || key == "charactername")
                     {
                         if (sb.Length > 0) sb.Append('&');
-                        string enc = Encode(raw, eq + 1, amp);
-                        sb.Append(key).Append('=').Append(enc);
+                        sb.Append(key).Append('=').Append(Encode(raw, eq + 1, amp));
                     }
                 }
                 pos = amp + 1;
@@ -160,7 +158,7 @@ namespace DorsaZa
             // window, found by its title, to the front and exits with 0.
             using (new Mutex(true, "Local\\ND_RedLanternShopWindow", out owns))
             {
-                if (!owns) { IntPtr ex = Native.FindWindowW(null, "ND Red Lantern Shop"); if (ex != IntPtr.Zero) Native.SetForegroundWindow(ex); return 0; }
+                if (!owns) { IntPtr existing = Native.FindWindowW(null, "ND Red Lantern Shop"); if (existing != IntPtr.Zero) Native.SetForegroundWindow(existing); return 0; }
 
                 // This runs before any window exists, so the rectangles below are in physical
                 // pixels. A failure is ignored.
@@ -194,10 +192,9 @@ namespace DorsaZa
                 // For example, a height of 1440 gives 1.25, 1200 gives 1.1, and 1080 gives 1.
                 float scale = area.Height >= 1400 ? 1.25f : area.Height >= 1150 ? 1.1f : 1f;
 
-                string serverAddress = BASE;
                 Log("WINDOW pid=" + Process.GetCurrentProcess().Id + " game=" + (gameWindow != IntPtr.Zero) + " area=" +
                     area.Width + "x" + area.Height + " query=" + query);
-                ShopClient client = new ShopClient(serverAddress, query);
+                ShopClient client = new ShopClient(BASE, query);
                 ShopForm shop = new ShopForm(client, gameWindow, PREFIX + query, area, scale);
                 Application.Run(shop);
             }

@@ -60,7 +60,7 @@ namespace DorsaZa
         private readonly ShopClient client;
         private readonly IntPtr game;
         private readonly string webUrl;
-        private readonly float k;                       // DPI scale factor.
+        private readonly float scale;                   // DPI scale factor.
 
         private ShopData data;
         private string state = "loading";               // loading / ready / error
@@ -87,11 +87,11 @@ namespace DorsaZa
         private Font fTitle, fName, fText, fSmall, fPrice, fButton, fTab;
 
         /// <summary>
-        /// Math.Round rounds halves to even: at k = 1.25, S(10) = 12 and S(46) = 58.
+        /// Math.Round rounds halves to even: at scale = 1.25, S(10) = 12 and S(46) = 58.
         /// </summary>
         private int S(int v)
         {
-            return (int)Math.Round(v * k);
+            return (int)Math.Round(v * scale);
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace DorsaZa
             this.client = client;
             this.game = game;
             this.webUrl = webUrl;
-            k = scale;
+            this.scale = scale;
 
             Text = "ND Red Lantern Shop";
             FormBorderStyle = FormBorderStyle.None;
@@ -141,7 +141,7 @@ namespace DorsaZa
 
             // The window is sized from S(760) to S(1000) wide and S(500) to S(680) high, with a
             // margin inside the game area. It is then shrunk to the area itself, but never below
-            // 400 by 300. Example: at k = 1 in a 1280x720 area, it is 1000x660, centred.
+            // 400 by 300. Example: at scale = 1 in a 1280x720 area, it is 1000x660, centred.
             int w = Math.Min(S(1000), Math.Max(S(760), area.Width - 40));
             int h = Math.Min(S(680), Math.Max(S(500), area.Height - 60));
             w = Math.Min(w, Math.Max(400, area.Width));
@@ -150,15 +150,15 @@ namespace DorsaZa
             // No game window to attach to: fall back to an always-on-top window.
             if (game == IntPtr.Zero) TopMost = true;
 
-            // Sizes are given in pixels scaled by k, so text follows the same DPI scale as the
+            // Sizes are pixels multiplied by scale, so text follows the same DPI scale as the
             // layout.
-            fTitle = new Font("Tahoma", 17f * k, FontStyle.Bold, GraphicsUnit.Pixel);
-            fName = new Font("Tahoma", 13.5f * k, FontStyle.Bold, GraphicsUnit.Pixel);
-            fText = new Font("Tahoma", 12f * k, FontStyle.Regular, GraphicsUnit.Pixel);
-            fSmall = new Font("Tahoma", 11f * k, FontStyle.Regular, GraphicsUnit.Pixel);
-            fPrice = new Font("Tahoma", 14f * k, FontStyle.Bold, GraphicsUnit.Pixel);
-            fButton = new Font("Tahoma", 12.5f * k, FontStyle.Bold, GraphicsUnit.Pixel);
-            fTab = new Font("Tahoma", 12.5f * k, FontStyle.Regular, GraphicsUnit.Pixel);
+            fTitle = new Font("Tahoma", 17f * scale, FontStyle.Bold, GraphicsUnit.Pixel);
+            fName = new Font("Tahoma", 13.5f * scale, FontStyle.Bold, GraphicsUnit.Pixel);
+            fText = new Font("Tahoma", 12f * scale, FontStyle.Regular, GraphicsUnit.Pixel);
+            fSmall = new Font("Tahoma", 11f * scale, FontStyle.Regular, GraphicsUnit.Pixel);
+            fPrice = new Font("Tahoma", 14f * scale, FontStyle.Bold, GraphicsUnit.Pixel);
+            fButton = new Font("Tahoma", 12.5f * scale, FontStyle.Bold, GraphicsUnit.Pixel);
+            fTab = new Font("Tahoma", 12.5f * scale, FontStyle.Regular, GraphicsUnit.Pixel);
 
             search.BorderStyle = BorderStyle.None;
             search.BackColor = Color.FromArgb(12, 11, 10);
@@ -196,8 +196,8 @@ namespace DorsaZa
         private void FollowTopmost()
         {
             if (game == IntPtr.Zero || !Native.IsWindow(game)) return;
-            int ex = Native.GetWindowLongW(game, -20);  // GWL_EXSTYLE
-            bool top = (ex & 0x8) != 0;                 // WS_EX_TOPMOST
+            int exStyle = Native.GetWindowLongW(game, -20);  // GWL_EXSTYLE
+            bool top = (exStyle & 0x8) != 0;            // WS_EX_TOPMOST
             if (TopMost != top) TopMost = top;
         }
 
@@ -207,7 +207,7 @@ namespace DorsaZa
             Activate();
             // Loading waits until the window is shown, because the worker hands its result back
             // through BeginInvoke, which needs a handle.
-            Load();
+            OpenShop();
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
@@ -241,7 +241,7 @@ namespace DorsaZa
             if (toast != "" && DateTime.Now > toastUntil) { toast = ""; Invalidate(); }
         }
 
-        private void Load()
+        private void OpenShop()
         {
             // Retry comes through here too, so the search box is hidden until data arrives.
             state = "loading";
@@ -379,7 +379,7 @@ namespace DorsaZa
         private int Columns { get { return ListRect().Width < S(640) ? 1 : 2; } }
 
         /// <summary>
-        /// Example at k = 1 and width 1000: the list is 808 wide, so there are two columns of (808
+        /// Example at scale = 1 and width 1000: the list is 808 wide, so there are two columns of (808
         /// - 20 - 10 - 8) / 2 = 385.
         /// </summary>
         private int CardW { get { return (ListRect().Width - 2 * Pad - BarW - (Columns - 1) * Gap) / Columns; } }
@@ -458,42 +458,36 @@ namespace DorsaZa
 
         private string HitTest(Point p)
         {
-            Rectangle c = CloseRect();
-            if (c.Contains(p)) return "close";
+            if (CloseRect().Contains(p)) return "close";
 
             if (state == "error")
             {
-                Rectangle rt = ErrorRetry();
-                if (rt.Contains(p)) return "retry";
-                Rectangle cc = ErrorClose();
-                if (cc.Contains(p)) return "close2";
+                if (ErrorRetry().Contains(p)) return "retry";
+                if (ErrorClose().Contains(p)) return "close2";
                 return "";
             }
             if (state != "ready") return "";
 
             if (confirm != null)
             {
-                if (!buying) { Rectangle ok = DialogOk(); if (ok.Contains(p)) return "ok"; }
-                if (!buying) { Rectangle cancel = DialogCancel(); if (cancel.Contains(p)) return "cancel"; }
+                if (!buying && DialogOk().Contains(p)) return "ok";
+                if (!buying && DialogCancel().Contains(p)) return "cancel";
                 // While the dialog is open, every other click is absorbed. During a purchase even
                 // its own buttons are.
                 return "modal"; // Block the rest while no decision is made.
             }
             if (history)
             {
-                Rectangle panel = HistoryPanel();
-                if (!panel.Contains(p)) return "history-off";
+                if (!HistoryPanel().Contains(p)) return "history-off";
                 return "modal";
             }
 
-            Rectangle hb = HistoryRect();
-            if (hb.Contains(p)) return "history";
+            if (HistoryRect().Contains(p)) return "history";
 
             // Index 0 is the All tab, so the loop runs to Cats.Count inclusive.
             for (int i = 0; i <= data.Cats.Count; i++)
             {
-                Rectangle t = TabRect(i);
-                if (t.Contains(p)) return "tab:" + i;
+                if (TabRect(i).Contains(p)) return "tab:" + i;
             }
 
             Rectangle lv = ListRect();
@@ -554,7 +548,7 @@ namespace DorsaZa
             if (e.Button != MouseButtons.Left) return;
             string h = HitTest(e.Location);
             if (h == "close" || h == "close2") { Close(); return; }
-            if (h == "retry") { Load(); return; }
+            if (h == "retry") { OpenShop(); return; }
             if (h == "ok") { DoBuy(); return; }
             if (h == "cancel") { confirm = null; Invalidate(); return; }
             if (h == "history") { history = true; Invalidate(); return; }
@@ -564,9 +558,8 @@ namespace DorsaZa
             if (h == "thumb") { dragThumb = true; dragStartY = e.Y; dragStartScroll = scroll; Capture = true; return; }
             if (h == "track")
             {
-                Rectangle thumb = ThumbRect();
                 // A click on the track pages by a whole view towards the pointer.
-                ScrollBy(e.Y < thumb.Y ? -ListRect().Height : ListRect().Height);
+                ScrollBy(e.Y < ThumbRect().Y ? -ListRect().Height : ListRect().Height);
                 return;
             }
             if (h.StartsWith("tab:"))
@@ -614,7 +607,7 @@ namespace DorsaZa
             if (m.Msg == 0x020A && state == "ready" && confirm == null && !history)
             {
                 // The wheel delta is the signed high word of wParam, 120 per notch. One notch
-                // moves one card row: at k = 1, a delta of -120 scrolls down by 92 + 8 = 100 px.
+                // moves one card row: at scale = 1, a delta of -120 scrolls down by 92 + 8 = 100 px.
                 int delta = (short)((m.WParam.ToInt64() >> 16) & 0xFFFF);
                 ScrollBy(-delta * (CardH + Gap) / 120);
                 return true;
@@ -786,7 +779,7 @@ namespace DorsaZa
             Rectangle cl = CloseRect();
             if (hot == "close") Fill(g, C_RED, cl);
             Box(g, C_LINE, cl);
-            using (Pen x = new Pen(hot == "close" ? C_GOLD2 : C_MUTED, 1.6f * k))
+            using (Pen x = new Pen(hot == "close" ? C_GOLD2 : C_MUTED, 1.6f * scale))
             {
                 int m = S(9);
                 g.DrawLine(x, cl.X + m, cl.Y + m, cl.Right - m, cl.Bottom - m);
@@ -819,7 +812,7 @@ namespace DorsaZa
             Rectangle body = new Rectangle(r.X, r.Y + r.Height / 6, r.Width, r.Height * 2 / 3);
             using (LinearGradientBrush b = new LinearGradientBrush(body, Color.FromArgb(225, 70, 50), Color.FromArgb(120, 25, 20), 0f))
                 g.FillEllipse(b, body);
-            using (Pen p = new Pen(Color.FromArgb(250, 190, 90), Math.Max(1f, k)))
+            using (Pen p = new Pen(Color.FromArgb(250, 190, 90), Math.Max(1f, scale)))
             {
                 g.DrawEllipse(p, body);
                 g.DrawArc(p, body.X + body.Width / 4, body.Y, body.Width / 2, body.Height, 90, 180);
@@ -901,21 +894,21 @@ namespace DorsaZa
             Rectangle foot = new Rectangle(0, Height - FooterH, Width, FooterH);
             Fill(g, C_PANEL, foot);
             using (Pen p = new Pen(C_LINE)) g.DrawLine(p, 0, foot.Y, Width, foot.Y);
-            Rectangle state1 = new Rectangle(S(14), foot.Y, Width - S(200), FooterH);
+            Rectangle statusArea = new Rectangle(S(14), foot.Y, Width - S(200), FooterH);
             if (toast != "")
-                Txt(g, toast, fText, toastColor, state1,
+                Txt(g, toast, fText, toastColor, statusArea,
                     TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             else
             {
                 // The count turns red once pending reaches or passes the limit.
                 string pend = T_PENDING + ": " + data.Pending + " / " + data.Limit;
-                Txt(g, pend, fText, data.Pending >= data.Limit ? C_BAD : C_TEXT, state1,
+                Txt(g, pend, fText, data.Pending >= data.Limit ? C_BAD : C_TEXT, statusArea,
                     TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
                 // The hint is placed after the measured width of the pending text.
-                int w = TextRenderer.MeasureText(g, pend, fText, state1.Size,
+                int w = TextRenderer.MeasureText(g, pend, fText, statusArea.Size,
                     TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
                 Txt(g, T_HINT, fSmall, C_MUTED,
-                    new Rectangle(state1.X + w + S(16), foot.Y, state1.Width - w - S(16), FooterH),
+                    new Rectangle(statusArea.X + w + S(16), foot.Y, statusArea.Width - w - S(16), FooterH),
                     TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             }
             Button(g, HistoryRect(), T_HISTORY, hot == "history", false);
