@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The rules under the launcher's jobs.
+    // The launcher's window sizes and its remembered account.
     public class LauncherRuleTests : TestBase
     {
         [Fact]
